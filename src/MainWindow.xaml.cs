@@ -209,8 +209,8 @@ namespace AGL_Reader {
             falseButton.SetValue(Canvas.TopProperty, e.NewSize.Height / 1.5);
             correctButton.SetValue(Canvas.LeftProperty, (e.NewSize.Width / 2.0 - correctButton.Width - 50.0));
             falseButton.SetValue(Canvas.LeftProperty, (e.NewSize.Width / 2.0 + 50.0));
-            // A resize hides and disables the judgement buttons, and they stay so until the next
-            // test stimulus shows them again.
+            // A resize hides and disables the judgement buttons, and they stay so until the end
+            // of a test stimulus shows them again.
             correctButton.Visibility = Visibility.Hidden;
             falseButton.Visibility = Visibility.Hidden;
             correctButton.IsEnabled = false;
@@ -259,6 +259,9 @@ namespace AGL_Reader {
                     {
                         training_text = "(Training)";
                         trainStimuli++;
+                        testing = false;
+                        correctButton.IsEnabled = false;
+                        falseButton.IsEnabled = false;
                     }
                     else
                     {
@@ -290,12 +293,13 @@ namespace AGL_Reader {
                 {
                     label1.Content="";
                     // Runs at the closing tag. After "aftertime" the next stimulus starts unless a
-                    // button is clicked first. Once any test stimulus has been seen, "testing"
-                    // stays true, so later training stimuli also enable the buttons.
+                    // button is clicked first. Only a test stimulus shows and enables the buttons.
                     t.Interval = TimeSpan.FromMilliseconds(aftertime);
                     t.Start();
                     if (testing)
                     {
+                        correctButton.Visibility = Visibility.Visible;
+                        falseButton.Visibility = Visibility.Visible;
                         correctButton.IsEnabled = true;
                         falseButton.IsEnabled = true;
                         swatch.Stop();
@@ -328,7 +332,7 @@ namespace AGL_Reader {
                 Steps++;
             }
 
-            if (reader.NodeType == System.Xml.XmlNodeType.Whitespace)
+            if (reader.NodeType == System.Xml.XmlNodeType.Whitespace || reader.NodeType == XmlNodeType.XmlDeclaration || reader.NodeType == XmlNodeType.Comment)
             {
                 Steps++;
                 ReadAndDisplay(AGLFile, Steps++);
@@ -466,6 +470,7 @@ namespace AGL_Reader {
             }
             catch
             {
+                sw.Close();
                 sw = new StreamWriter(docPath + "\\ERROR_LOG_" + numberOfTests.ToString() + ".txt", true);
                 sw.WriteLine("The grammar was non-temporal, therefore all the mistakes can be attributed to phonem errors");
             }

@@ -28,9 +28,8 @@ namespace AGL_Reader {
             // file was passed, for example by opening an .agl file with this program.
             if (System.Environment.GetCommandLineArgs().Length > 1) {
                 String[] s = System.Environment.GetCommandLineArgs();
-                
-                    
-                    
+                try
+                {
                     String content_dirty = System.IO.File.ReadAllText(s[1]);
                     // All line breaks are removed so the copy that gets played has fewer
                     // whitespace nodes between elements for the step counter in MainWindow to walk
@@ -45,7 +44,11 @@ namespace AGL_Reader {
                     // ".tempAGL.tempAGL".
                     MainWindow m = new MainWindow(tempfile);
                     m.Show();
-                
+                }
+                catch
+                {
+                    System.Windows.MessageBox.Show("An error occured during the process!");
+                }
             }
         }
         
