@@ -14,7 +14,7 @@ namespace AGL_Reader {
         
         /// <summary>
         /// Stays null until a file is picked in the dialog; Start then passes null to MainWindow,
-        /// which throws, and the catch in button2_Click shows the error message.
+        /// which throws, and the catch in startButton_Click shows the error message.
         /// </summary>
         private System.String path;
         
@@ -52,20 +52,20 @@ namespace AGL_Reader {
             }
         }
         
-        private void button1_Click(object sender, System.Windows.RoutedEventArgs e) {
-            OpenFileDialog openFileDialog1 = new OpenFileDialog();
-            openFileDialog1.Filter = "AGL Files |*.agl|XML Files|*.xml|TXT files|*.txt|All Files (*.*)|*.*";
+        private void browseButton_Click(object sender, System.Windows.RoutedEventArgs e) {
+            OpenFileDialog openFileDialog = new OpenFileDialog();
+            openFileDialog.Filter = "AGL Files |*.agl|XML Files|*.xml|TXT files|*.txt|All Files (*.*)|*.*";
                 // Cancelling the dialog leaves any previously chosen path in place, so the text
                 // box keeps showing it.
-                if (openFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    path = openFileDialog1.FileName;
+                    path = openFileDialog.FileName;
 
                 }
-            textBox1.Text = path;
+            pathTextBox.Text = path;
         }
         
-        private void button2_Click(object sender, System.Windows.RoutedEventArgs e) {
+        private void startButton_Click(object sender, System.Windows.RoutedEventArgs e) {
             try
             {
                 // Any exception from reading or parsing the file is caught below, so a bad file
