@@ -29,7 +29,7 @@ namespace AGL_Reader {
         
         private bool training;
         
-        private System.Windows.Threading.DispatcherTimer t = new System.Windows.Threading.DispatcherTimer();
+        private System.Windows.Threading.DispatcherTimer timer = new System.Windows.Threading.DispatcherTimer();
         
         private double time;
         
@@ -76,7 +76,7 @@ namespace AGL_Reader {
         /// </summary>
         public MainWindow() {
             this.InitializeComponent();
-            this.t.Tick += new EventHandler(t_Tick);
+            this.timer.Tick += new EventHandler(timer_Tick);
             numStimulus = 0;
             trainStimuli = 0;
             testStimuli = 0;
@@ -114,7 +114,7 @@ namespace AGL_Reader {
         {
             
             this.InitializeComponent();
-            this.t.Tick += new EventHandler(t_Tick);
+            this.timer.Tick += new EventHandler(timer_Tick);
             numStimulus = 0;
             trainStimuli = 0;
             testStimuli = 0;
@@ -202,9 +202,9 @@ namespace AGL_Reader {
         {
             mycanv.Width = e.NewSize.Width;
             mycanv.Height = e.NewSize.Height;
-            label1.Width = mycanv.Width;
-            label1.SetValue(Canvas.LeftProperty, 0.0);
-            label1.SetValue(Canvas.TopProperty, e.NewSize.Height / 3);
+            displayLabel.Width = mycanv.Width;
+            displayLabel.SetValue(Canvas.LeftProperty, 0.0);
+            displayLabel.SetValue(Canvas.TopProperty, e.NewSize.Height / 3);
             correctButton.SetValue(Canvas.TopProperty, e.NewSize.Height / 1.5);
             falseButton.SetValue(Canvas.TopProperty, e.NewSize.Height / 1.5);
             correctButton.SetValue(Canvas.LeftProperty, (e.NewSize.Width / 2.0 - correctButton.Width - 50.0));
@@ -224,7 +224,7 @@ namespace AGL_Reader {
         /// </summary>
         private void ReadAndDisplay(string AGLFile, int steps)
         {
-            label1.Content = "";
+            displayLabel.Content = "";
             file = AGLFile;
             Steps = steps;
             XmlTextReader reader = new XmlTextReader(AGLFile);
@@ -282,20 +282,20 @@ namespace AGL_Reader {
                         falseButton.IsEnabled = false;
                     }
                     numStimulus++;
-                    label1.Content = "Stimulus " + numStimulus.ToString()+training_text;
+                    displayLabel.Content = "Stimulus " + numStimulus.ToString()+training_text;
                     // The "introtime" delay keeps the stimulus heading on screen before the first
                     // symbol.
-                    t.Interval =TimeSpan.FromMilliseconds(double.Parse(reader.GetAttribute("introtime")));
-                    t.Start();
+                    timer.Interval =TimeSpan.FromMilliseconds(double.Parse(reader.GetAttribute("introtime")));
+                    timer.Start();
                     Steps++;
                 }
                 else if (reader.NodeType == XmlNodeType.EndElement)
                 {
-                    label1.Content="";
+                    displayLabel.Content="";
                     // Runs at the closing tag. After "aftertime" the next stimulus starts unless a
                     // button is clicked first. Only a test stimulus shows and enables the buttons.
-                    t.Interval = TimeSpan.FromMilliseconds(aftertime);
-                    t.Start();
+                    timer.Interval = TimeSpan.FromMilliseconds(aftertime);
+                    timer.Start();
                     if (testing)
                     {
                         correctButton.Visibility = Visibility.Visible;
@@ -326,9 +326,9 @@ namespace AGL_Reader {
             {
                 // One symbol or message shows for "time" milliseconds, the value from the most
                 // recent Phonem or Message start tag.
-                label1.Content = reader.Value;
-                t.Interval = TimeSpan.FromMilliseconds(time);
-                t.Start();
+                displayLabel.Content = reader.Value;
+                timer.Interval = TimeSpan.FromMilliseconds(time);
+                timer.Start();
                 Steps++;
             }
 
@@ -339,8 +339,8 @@ namespace AGL_Reader {
             }
             else if (reader.EOF){
                 swatch.Reset();
-                t.Stop();
-                label1.Content = "END OF TRIAL";
+                timer.Stop();
+                displayLabel.Content = "END OF TRIAL";
                 SaveResults();
 
                 correctButton.Visibility = Visibility.Hidden;
@@ -349,7 +349,7 @@ namespace AGL_Reader {
                 falseButton.IsEnabled = false;
                 closeButton.SetValue(Canvas.LeftProperty, (mycanv.Width / 2.0 - closeButton.Width / 2.0));
                 // Places the Close button 40 units below the bottom edge of the label.
-                closeButton.SetValue(Canvas.TopProperty, (double)label1.GetValue(Canvas.TopProperty) + label1.Height +40.0);
+                closeButton.SetValue(Canvas.TopProperty, (double)displayLabel.GetValue(Canvas.TopProperty) + displayLabel.Height +40.0);
                 closeButton.Visibility = Visibility.Visible;
                 closeButton.IsEnabled = true;
                 
@@ -365,7 +365,7 @@ namespace AGL_Reader {
         /// directly. Each pass through ReadAndDisplay sets a new interval and starts the timer
         /// again.
         /// </summary>
-        private void t_Tick(object sender, EventArgs e)
+        private void timer_Tick(object sender, EventArgs e)
         {
             ReadAndDisplay(file, Steps);
         }
@@ -531,7 +531,7 @@ namespace AGL_Reader {
         {
             // Stops the pending timer step so the click moves on at once, and the answer is scored
             // against the current stimulus.
-            t.Stop();
+            timer.Stop();
             // A "Correct" click is right exactly when the stimulus is valid.
             answers.Add(valid);
             if (answers[answers.Count - 1] == false)
@@ -547,7 +547,7 @@ namespace AGL_Reader {
 
         private void falseButton_Click(object sender, RoutedEventArgs e)
         {
-            t.Stop();
+            timer.Stop();
             // A "False" click is right exactly when the stimulus is not valid.
             answers.Add(!valid);
             if (answers[answers.Count - 1] == false)
@@ -561,18 +561,18 @@ namespace AGL_Reader {
             ReadAndDisplay(file, Steps);
         }
 
-        private void Unloading(object sender, System.ComponentModel.CancelEventArgs e)
+        private void FormClosing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // "file" is the .tempAGL copy, so only the temporary file is removed and the chosen
             // source file stays.
             File.Delete(file);
-            t.Stop();
+            timer.Stop();
         }
 
         private void closeButton_Click(object sender, RoutedEventArgs e)
         {
             File.Delete(file);
-            t.Stop();
+            timer.Stop();
             Close();
         }
     }
