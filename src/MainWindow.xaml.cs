@@ -83,21 +83,16 @@ namespace AGL_Reader {
             String[] s = System.Environment.GetCommandLineArgs();
             if (s.Length > 1)
             {
-                
-                
-                    
-                    
-                    // The same line-break stripping as in the path constructor, with the argument
-                    // file as the source.
-                    content_formatted = System.IO.File.ReadAllText(s[1]);
-                    content_formatted = content_formatted.Replace("\r\n", "").Replace("\r", "").Replace("\n", "");
-                    StreamWriter sw = new StreamWriter(s[1] + ".tempAGL", false);
-                    sw.Write(content_formatted);
-                    sw.Close();
+                // The same line-break stripping as in the path constructor, with the argument
+                // file as the source.
+                content_formatted = System.IO.File.ReadAllText(s[1]);
+                content_formatted = content_formatted.Replace("\r\n", "").Replace("\r", "").Replace("\n", "");
+                StreamWriter sw = new StreamWriter(s[1] + ".tempAGL", false);
+                sw.Write(content_formatted);
+                sw.Close();
 
-                    String tempfile = s[1] + ".tempAGL";
-                    ReadAndDisplay(tempfile, 1);
-                
+                String tempfile = s[1] + ".tempAGL";
+                ReadAndDisplay(tempfile, 1);
             }
             else
             {
@@ -450,7 +445,7 @@ namespace AGL_Reader {
                 sw = new StreamWriter(docPath + "\\answer_times_" + numberOfTests.ToString() + ".txt");
                 for (int i = 0; i < answer_times.Count; i++)
                 {
-                    sw.WriteLine(answer_times[i].ToString());
+                    sw.WriteLine(answer_times[i]);
                 }
             }
             catch
@@ -481,42 +476,15 @@ namespace AGL_Reader {
                 // Holds the same counts as the XML summary, one per line, in this order: stimuli,
                 // training, testing, correct, incorrect, missed, time, letter, both.
                 sw = new StreamWriter(docPath + "\\synopsis_" + numberOfTests.ToString() + ".txt");
-                
-                
-                    sw.WriteLine(numStimulus.ToString());
-                    
-                    
-                    
-                    
-                    sw.WriteLine(trainStimuli.ToString());
-                    
-                    
-                    
-                    
-                    sw.WriteLine(testStimuli.ToString());
-                    
-                    
-                    
-                    
-                    sw.WriteLine(answers.FindAll(x => { return x == true; }).Count);
-                    
-                    
-                    
-                    
-                    sw.WriteLine(answers.FindAll(x => { return x == false; }).Count);
-                    
-                    
-                    
-                    
-                    sw.WriteLine(testStimuli - answers.Count);
-                    
-                    
-                    sw.WriteLine(reason_false.FindAll(x => x == ":time").Count.ToString());
-                    
-                    sw.WriteLine(reason_false.FindAll(x => x == "letter").Count.ToString());
-
-                    sw.WriteLine(reason_false.FindAll(x => x == "letter:time").Count.ToString());
-
+                sw.WriteLine(numStimulus.ToString());
+                sw.WriteLine(trainStimuli.ToString());
+                sw.WriteLine(testStimuli.ToString());
+                sw.WriteLine(answers.FindAll(x => { return x == true; }).Count);
+                sw.WriteLine(answers.FindAll(x => { return x == false; }).Count);
+                sw.WriteLine(testStimuli - answers.Count);
+                sw.WriteLine(reason_false.FindAll(x => x == ":time").Count.ToString());
+                sw.WriteLine(reason_false.FindAll(x => x == "letter").Count.ToString());
+                sw.WriteLine(reason_false.FindAll(x => x == "letter:time").Count.ToString());
             }
             catch
             {
